@@ -10,8 +10,8 @@ namespace AssetsTools.NET;
 public class ClassPackageFile
 {
     private readonly Dictionary<int, List<(ulong Version, ClassDatabaseType? Type)>> _classes = new();
-    private List<ClassDatabaseTypeNode> _nodes = new();
-    private List<string> _strings = new();
+    private readonly List<ClassDatabaseTypeNode> _nodes = new();
+    private readonly List<string> _strings = new();
 
     public static ClassPackageFile Read(string path)
     {

@@ -5,17 +5,8 @@ using Xunit;
 
 namespace ExtractorCore.Tests;
 
-public class BundleTests : IDisposable
+public class BundleTests : ApiTests
 {
-    private readonly TestFiles _files = new();
-    private readonly ExtractorApi _api = new();
-
-    public void Dispose()
-    {
-        _api.Dispose();
-        _files.Dispose();
-    }
-
     [Fact]
     public void ReadJobs_OnABundle_GiveWhatTheyGiveOnAnAssetsFile()
     {

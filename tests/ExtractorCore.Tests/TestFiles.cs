@@ -21,7 +21,7 @@ public sealed class TestFiles : IDisposable
 
     public TestFiles()
     {
-        Tpk = Path(name: "classdata.tpk");
+        Tpk = Path("classdata.tpk");
         WriteTpk(Tpk);
     }
 
@@ -299,5 +299,18 @@ public sealed class TestFiles : IDisposable
         file.Write((int)body.Length);
         file.Write((int)body.Length);
         file.Write(body.ToArray());
+    }
+}
+
+/// <summary>A fresh folder of inputs and a fresh ExtractorApi for each test.</summary>
+public abstract class ApiTests : IDisposable
+{
+    protected readonly TestFiles _files = new();
+    protected readonly ExtractorApi _api = new();
+
+    public void Dispose()
+    {
+        _api.Dispose();
+        _files.Dispose();
     }
 }

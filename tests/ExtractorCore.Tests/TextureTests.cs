@@ -4,18 +4,9 @@ using Xunit;
 
 namespace ExtractorCore.Tests;
 
-public class TextureTests : IDisposable
+public class TextureTests : ApiTests
 {
-    private readonly TestFiles _files = new();
-    private readonly ExtractorApi _api = new();
-
-    public void Dispose()
-    {
-        _api.Dispose();
-        _files.Dispose();
-    }
-
-    private static byte[] Upright = { 255, 0, 0, 255, 0, 255, 0, 255, 0, 0, 255, 255, 255, 255, 255, 128 };
+    private static readonly byte[] Upright = { 255, 0, 0, 255, 0, 255, 0, 255, 0, 0, 255, 255, 255, 255, 255, 128 };
 
     private static byte[] PngPixels(string path) =>
         ImageResult.FromMemory(File.ReadAllBytes(path), ColorComponents.RedGreenBlueAlpha).Data;
