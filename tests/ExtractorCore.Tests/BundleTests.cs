@@ -13,7 +13,8 @@ public class BundleTests : ApiTests
         string bundle = _files.WriteBundle("level.bundle");
 
         Assert.Equal(new[] { "Rock", "Streamed Mesh" }, _api.ListAssets(bundle, AssetClassID.Mesh).Select(r => r.Name));
-        Assert.Equal(("Rock_Mat", 30L, 2), (_api.ReadMaterial(bundle, 10).Name, _api.ReadMaterial(bundle, 10).ShaderPathId, _api.ReadMaterial(bundle, 10).TexEnvs.Count));
+        var material = _api.ReadMaterial(bundle, 10);
+        Assert.Equal(("Rock_Mat", 30L, 2), (material.Name, material.ShaderPathId, material.TexEnvs.Count));
         Assert.Equal(4, _api.ReadShader(bundle, 30).Properties.Count);
         var inspected = _api.Inspect(bundle, _files.Path("out"));
         Assert.Equal(("2019.4.31f1", 2, 2), (inspected.UnityVersion, inspected.Materials.Count, inspected.Meshes.Count));
@@ -33,7 +34,8 @@ public class BundleTests : ApiTests
         Assert.True(result.Success, result.Error);
         Assert.Equal((output, "assets/rock.mesh"), (result.BundlePath, result.ContainerPath));
         Assert.StartsWith("CAB-", result.CabName);
-        Assert.Equal(("Rock", 20, AssetStatus.Ok), (_api.ReadMesh(output, 20).Name, _api.ReadMesh(output, 20).RawByteSize, _api.ReadMesh(output, 20).Status));
+        var mesh = _api.ReadMesh(output, 20);
+        Assert.Equal(("Rock", 20, AssetStatus.Ok), (mesh.Name, mesh.RawByteSize, mesh.Status));
         var container = _api.ListAssets(output, (AssetClassID)142).Single();
         Assert.Equal((1L, "rock"), (container.PathId, container.Name));
 
