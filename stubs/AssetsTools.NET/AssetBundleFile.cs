@@ -78,6 +78,9 @@ public class AssetBundleFile
         fsHeader.CompressedSize = fsHeader.DecompressedSize = (uint)info.Length;
         bool infoAtEnd = fsHeader.Flags.HasFlag(AssetBundleFSHeaderFlags.BlockAndDirAtEnd);
 
+        // Bundle offsets are aligned from the bundle's first byte.
+        void Align16() => writer.PadTo(filePos + ((writer.Position - filePos + 15) & ~15L));
+
         writer.Position = filePos;
         writer.BigEndian = true;
         writer.WriteNullTerminated(Header.Signature);
@@ -90,12 +93,12 @@ public class AssetBundleFile
         writer.Write(fsHeader.DecompressedSize);
         writer.Write((uint)fsHeader.Flags);
         if (Header.Version >= 7)
-            writer.PadTo(filePos + ((writer.Position - filePos + 15) & ~15L));
+            Align16();
         if (!infoAtEnd)
         {
             writer.Write(info);
             if (fsHeader.Flags.HasFlag(AssetBundleFSHeaderFlags.BlockInfoNeedPaddingAtStart))
-                writer.PadTo(filePos + ((writer.Position - filePos + 15) & ~15L));
+                Align16();
         }
         writer.Write(_data);
         if (infoAtEnd)

@@ -64,7 +64,7 @@ public class AssetsFile
         writer.Position = end;
     }
 
-    private byte[] ReadStoredBytes(AssetFileInfo info)
+    internal byte[] ReadStoredBytes(AssetFileInfo info)
     {
         Reader.Position = info.GetAbsoluteByteOffset(this);
         return Reader.ReadBytes((int)info.ByteSize);

@@ -117,8 +117,7 @@ public class AssetsManager
             template.FromClassDatabase(ClassDatabase, ClassDatabase.FindAssetClassByID(info.TypeId)
                 ?? throw new InvalidOperationException($"The class database has no class {info.TypeId}."));
 
-        file.Reader.Position = info.GetAbsoluteByteOffset(file);
-        byte[] bytes = file.Reader.ReadBytes((int)info.ByteSize);
+        byte[] bytes = file.ReadStoredBytes(info);
         return template.MakeValue(new AssetsFileReader(new MemoryStream(bytes)) { BigEndian = file.Header.Endianness });
     }
 }
