@@ -15,7 +15,8 @@ public class ClassPackageFile
 
     public static ClassPackageFile Read(string path)
     {
-        using var reader = new AssetsFileReader(File.OpenRead(path));
+        using var stream = File.OpenRead(path);
+        using var reader = new AssetsFileReader(stream);
         if (new string(reader.ReadChars(4)) != "TPK*")
             throw new InvalidDataException($"'{path}' is not a class package (no TPK* signature).");
         byte fileVersion = reader.ReadByte();
