@@ -1,6 +1,7 @@
 // Stands in for AssetsTools.NET.Texture, which the NuGet registry here does not serve: a
 // Texture2D's fields, its pixels (inline, from a bundle's .resS entry or from a .resS file on
 // disk) and their decoding to an upright PNG.
+using System.Runtime.InteropServices;
 using AssetsTools.NET.Extra;
 using BCnEncoder.Decoder;
 using BCnEncoder.Shared;
@@ -152,7 +153,7 @@ public class TextureFile
     {
         if (data.Length < (m_Width + 3) / 4 * ((m_Height + 3) / 4) * blockSize)
             return null;
-        var pixels = new BcDecoder().DecodeRaw(data, m_Width, m_Height, format);
-        return pixels.SelectMany(pixel => new[] { pixel.r, pixel.g, pixel.b, pixel.a }).ToArray();
+        // ColorRgba32 is four bytes, r, g, b, a.
+        return MemoryMarshal.AsBytes(new BcDecoder().DecodeRaw(data, m_Width, m_Height, format).AsSpan()).ToArray();
     }
 }
