@@ -1,4 +1,3 @@
-using System.Text;
 using AssetsTools.NET;
 using AssetsTools.NET.Extra;
 using ExtractorCore.Bundles;
@@ -125,7 +124,7 @@ public sealed class TestFiles : IDisposable
         w.Write(format);
         w.Write(data.Length);
         w.Write(data);
-        Align(w);
+        w.Align();
         w.Write((ulong)streamOffset);
         w.Write(streamPath == "" ? 0 : Pixels.Length);
         Str(w, streamPath);
@@ -175,29 +174,21 @@ public sealed class TestFiles : IDisposable
         }
     });
 
-    private static byte[] Obj(Action<BinaryWriter> write)
+    private static byte[] Obj(Action<AssetsFileWriter> write)
     {
         var stream = new MemoryStream();
-        using (var writer = new BinaryWriter(stream))
+        using (var writer = new AssetsFileWriter(stream))
             write(writer);
         return stream.ToArray();
     }
 
-    private static void Str(BinaryWriter w, string text)
+    private static void Str(AssetsFileWriter w, string text)
     {
-        byte[] bytes = Encoding.UTF8.GetBytes(text);
-        w.Write(bytes.Length);
-        w.Write(bytes);
-        Align(w);
+        w.WriteCountStringInt32(text);
+        w.Align();
     }
 
-    private static void Align(BinaryWriter w)
-    {
-        while (w.BaseStream.Position % 4 != 0)
-            w.Write((byte)0);
-    }
-
-    private static void PPtr(BinaryWriter w, int fileId, long pathId)
+    private static void PPtr(AssetsFileWriter w, int fileId, long pathId)
     {
         w.Write(fileId);
         w.Write(pathId);
