@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ExtractorCore;
@@ -82,7 +83,7 @@ class Program
                 var sourcePath = args[1];
                 // The pathId is parsed before the file check, so a bad id is reported even when
                 // the source file is missing.
-                if (!long.TryParse(args[2], out var meshPathId)) return FailId(args[2]);
+                if (!long.TryParse(args[2], CultureInfo.InvariantCulture, out var meshPathId)) return FailId(args[2]);
                 var outBundlePath = args[3];
                 if (!File.Exists(sourcePath)) return Fail(sourcePath);
                 using var api = new ExtractorApi();
@@ -119,7 +120,7 @@ class Program
             {
                 if (args.Length < 4) return Usage();
                 var sourcePath = args[1];
-                if (!long.TryParse(args[2], out var pathId)) return FailId(args[2]);
+                if (!long.TryParse(args[2], CultureInfo.InvariantCulture, out var pathId)) return FailId(args[2]);
                 var outTexDir = args[3];
                 if (!File.Exists(sourcePath)) return Fail(sourcePath);
                 using var api = new ExtractorApi();
@@ -132,7 +133,7 @@ class Program
             {
                 if (args.Length < 3) return Usage();
                 var sourcePath = args[1];
-                if (!long.TryParse(args[2], out var pathId)) return FailId(args[2]);
+                if (!long.TryParse(args[2], CultureInfo.InvariantCulture, out var pathId)) return FailId(args[2]);
                 if (!File.Exists(sourcePath)) return Fail(sourcePath);
                 using var api = new ExtractorApi();
                 if (classDataPath is not null) api.LoadClassDataPackage(classDataPath);
@@ -144,7 +145,7 @@ class Program
             {
                 if (args.Length < 3) return Usage();
                 var sourcePath = args[1];
-                if (!long.TryParse(args[2], out var pathId)) return FailId(args[2]);
+                if (!long.TryParse(args[2], CultureInfo.InvariantCulture, out var pathId)) return FailId(args[2]);
                 if (!File.Exists(sourcePath)) return Fail(sourcePath);
                 using var api = new ExtractorApi();
                 if (classDataPath is not null) api.LoadClassDataPackage(classDataPath);
@@ -156,7 +157,7 @@ class Program
             {
                 if (args.Length < 3) return Usage();
                 var sourcePath = args[1];
-                if (!long.TryParse(args[2], out var pathId)) return FailId(args[2]);
+                if (!long.TryParse(args[2], CultureInfo.InvariantCulture, out var pathId)) return FailId(args[2]);
                 if (!File.Exists(sourcePath)) return Fail(sourcePath);
                 using var api = new ExtractorApi();
                 if (classDataPath is not null) api.LoadClassDataPackage(classDataPath);

@@ -298,7 +298,7 @@ public sealed class ExtractorApi : IDisposable
     {
         // Used as the fallback when the name field is missing, blank or whitespace; for example,
         // PathID 42 gives mesh_42.
-        var name = $"mesh_{info.PathId}";
+        var name = FormattableString.Invariant($"mesh_{info.PathId}");
         if (TypeInfoResolution.TryGetBaseField(_manager, fileInst, info, out var baseField, out _))
         {
             var meshName = baseField!["m_Name"].AsString;

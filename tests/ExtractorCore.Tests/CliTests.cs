@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using Xunit;
@@ -79,5 +80,27 @@ public class CliTests : IDisposable
 
         Assert.Equal(0, code);
         Assert.Equal("Custom/Test", JsonDocument.Parse(stdout).RootElement[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public void NegativePathIds_AreWrittenAndReadWithAnAsciiMinusWhateverTheCulture()
+    {
+        var objects = TestFiles.Level("level.assets.resS").Select(o => o.PathId == 30 ? (-30, o.ClassId, o.Data) : o).ToArray();
+        string level = _files.WriteAssets("level.assets", objects: objects);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fa-IR");
+        try
+        {
+            var (_, listed, _) = Run("list-assets", level, "Shader");
+            var (code, stdout, _) = Run("read-shader", level, "-30");
+
+            Assert.Equal("-30", JsonDocument.Parse(listed).RootElement[0].GetProperty("pathId").GetString());
+            Assert.Equal(0, code);
+            Assert.Equal("-30", JsonDocument.Parse(stdout).RootElement.GetProperty("pathId").GetString());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -46,7 +46,7 @@ public static class TextureReader
                 return result;
             }
 
-            string safeBase = SafeFileName($"{info.PathId}_{texFile.m_Name}");
+            string safeBase = SafeFileName(FormattableString.Invariant($"{info.PathId}_{texFile.m_Name}"));
             string pngPath = Path.Combine(outDir, $"{safeBase}.png");
 
             bool decoded;

@@ -206,7 +206,7 @@ public static class BundleBuilder
 	{
 		// Full output path, source file name and PathID together make the name; the same inputs
 		// always give the same CAB name.
-		string input = $"{Path.GetFullPath(outputBundlePath)}|{Path.GetFileName(sourcePath)}|{pathId}";
+		string input = FormattableString.Invariant($"{Path.GetFullPath(outputBundlePath)}|{Path.GetFileName(sourcePath)}|{pathId}");
 		byte[] hash = System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(input));
 		return "CAB-" + Convert.ToHexString(hash).ToLowerInvariant();
 	}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -157,14 +158,14 @@ public sealed class LongAsStringJsonConverter : JsonConverter<long>
     {
         // Accept either a string or a plain number when deserializing.
         return reader.TokenType == JsonTokenType.String
-            ? long.Parse(reader.GetString()!)
+            ? long.Parse(reader.GetString()!, CultureInfo.InvariantCulture)
             : reader.GetInt64();
     }
 
     public override void Write(Utf8JsonWriter writer, long value, JsonSerializerOptions options)
     {
-        // Uses the current culture's format; for a long this gives plain digits with a leading
-        // minus sign for negatives.
-        writer.WriteStringValue(value.ToString());
+        // The invariant culture gives plain digits with an ASCII minus for negatives, whatever the
+        // machine's culture.
+        writer.WriteStringValue(value.ToString(CultureInfo.InvariantCulture));
     }
 }
