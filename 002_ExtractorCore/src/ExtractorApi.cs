@@ -354,12 +354,12 @@ public sealed class ExtractorApi : IDisposable
     private (AssetsFileInstance? FileInst, BundleFileInstance? BundleInst, FileStream? Stream, string? Error) OpenSourceFile(string sourcePath)
     {
         FileStream? fileStream = null;
+        BundleFileInstance? bundleInst = null;
         try
         {
             // Opened outside the using pattern because ownership passes to the caller, which must
             // hand the stream back to CloseSourceFile.
             fileStream = File.OpenRead(sourcePath);
-            BundleFileInstance? bundleInst = null;
             AssetsFileInstance fileInst;
 
             if (BundleDetector.LooksLikeBundle(sourcePath))
@@ -378,8 +378,9 @@ public sealed class ExtractorApi : IDisposable
         }
         catch (Exception ex)
         {
-            // On failure the stream is disposed here because the caller receives no stream to
-            // close.
+            // On failure the bundle is unloaded and the stream disposed here because the caller
+            // receives neither to close.
+            if (bundleInst is not null) _manager.UnloadBundleFile(bundleInst);
             fileStream?.Dispose();
             return (null, null, null, ex.Message);
         }
