@@ -71,7 +71,7 @@ class Program
                 if (classDataPath is not null) api.LoadClassDataPackage(classDataPath);
                 // Progress reports go to stderr so that stdout holds only the final JSON written
                 // below.
-                var progress = new Progress<string>(msg => Console.Error.WriteLine(msg));
+                var progress = new StderrProgress();
                 var result = api.Inspect(inputPath, outDir, progress);
                 Console.WriteLine(JsonSerializer.Serialize(result, jsonOptions));
                 return 0;
@@ -225,5 +225,14 @@ Progress for 'inspect' is written to stderr as it runs; stdout only ever carries
         remaining.RemoveRange(index, 2);
         args = remaining.ToArray();
         return value;
+    }
+
+    /// <summary>
+    /// Writes each report to stderr on the calling thread, so the lines keep their order and all
+    /// print before Main returns; Progress&lt;T&gt; would post them to the thread pool here.
+    /// </summary>
+    private sealed class StderrProgress : IProgress<string>
+    {
+        public void Report(string value) => Console.Error.WriteLine(value);
     }
 }
