@@ -5,22 +5,22 @@ namespace ExtractorCore.Bundles;
 /// </summary>
 internal static class Md4
 {
-	private const uint X0 = 0x67452301;
-	private const uint X1 = 0xefcdab89;
-	private const uint X2 = 0x98badcfe;
-	private const uint X3 = 0x10325476;
+	private const uint InitialA = 0x67452301;
+	private const uint InitialB = 0xefcdab89;
+	private const uint InitialC = 0x98badcfe;
+	private const uint InitialD = 0x10325476;
 
-	private const uint Y1 = 0x5a827999;
-	private const uint Y2 = 0x6ed9eba1;
+	private const uint Round2Constant = 0x5a827999;
+	private const uint Round3Constant = 0x6ed9eba1;
 
 	private static readonly int[] Round3Order = { 0, 8, 4, 12, 2, 10, 6, 14, 1, 9, 5, 13, 3, 11, 7, 15 };
 
 	public static byte[] Hash(byte[] message)
 	{
-		uint a = X0;
-		uint b = X1;
-		uint c = X2;
-		uint d = X3;
+		uint a = InitialA;
+		uint b = InitialB;
+		uint c = InitialC;
+		uint d = InitialD;
 
 		int messageLength = message.Length;
 		// Room is left for the 0x80 byte and the 8-byte length, rounded up to whole 64-byte
@@ -64,18 +64,18 @@ internal static class Md4
 
 			for (int i = 0; i < 4; i++)
 			{
-				a = RotateLeft(a + G(b, c, d) + x[i] + Y1, 3);
-				d = RotateLeft(d + G(a, b, c) + x[i + 4] + Y1, 5);
-				c = RotateLeft(c + G(d, a, b) + x[i + 8] + Y1, 9);
-				b = RotateLeft(b + G(c, d, a) + x[i + 12] + Y1, 13);
+				a = RotateLeft(a + G(b, c, d) + x[i] + Round2Constant, 3);
+				d = RotateLeft(d + G(a, b, c) + x[i + 4] + Round2Constant, 5);
+				c = RotateLeft(c + G(d, a, b) + x[i + 8] + Round2Constant, 9);
+				b = RotateLeft(b + G(c, d, a) + x[i + 12] + Round2Constant, 13);
 			}
 
 			for (int i = 0; i < 16; i += 4)
 			{
-				a = RotateLeft(a + H(b, c, d) + x[Round3Order[i]] + Y2, 3);
-				d = RotateLeft(d + H(a, b, c) + x[Round3Order[i + 1]] + Y2, 9);
-				c = RotateLeft(c + H(d, a, b) + x[Round3Order[i + 2]] + Y2, 11);
-				b = RotateLeft(b + H(c, d, a) + x[Round3Order[i + 3]] + Y2, 15);
+				a = RotateLeft(a + H(b, c, d) + x[Round3Order[i]] + Round3Constant, 3);
+				d = RotateLeft(d + H(a, b, c) + x[Round3Order[i + 1]] + Round3Constant, 9);
+				c = RotateLeft(c + H(d, a, b) + x[Round3Order[i + 2]] + Round3Constant, 11);
+				b = RotateLeft(b + H(c, d, a) + x[Round3Order[i + 3]] + Round3Constant, 15);
 			}
 
 			a += aa;
