@@ -58,8 +58,7 @@ class Program
         // The args.Length check at the top ran before the options were removed, so this one is
         // still needed.
         if (args.Length == 0) return Usage();
-        var cmd = args[0];
-        switch (cmd)
+        switch (args[0])
         {
             case "inspect":
             {

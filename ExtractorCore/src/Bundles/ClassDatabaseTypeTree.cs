@@ -79,7 +79,7 @@ public static class ClassDatabaseTypeTree
 			{
 				Version = node.Version,
 				Level = level,
-				TypeFlags = (TypeTreeNodeFlags)(int)node.TypeFlags,
+				TypeFlags = (TypeTreeNodeFlags)node.TypeFlags,
 				TypeStrOffset = WriteString(classDatabase.GetString(node.TypeName)),
 				NameStrOffset = WriteString(classDatabase.GetString(node.FieldName)),
 				ByteSize = node.ByteSize,
