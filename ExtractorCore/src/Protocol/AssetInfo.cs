@@ -98,7 +98,7 @@ public sealed class ShaderPropertyDecl
     public string Type { get; set; } = "";
 }
 
-/// <summary>Lightweight listing row for the `list` command — just enough to pick an asset by PathID/name without decoding its payload.</summary>
+/// <summary>Lightweight listing row for the `list-assets` command — just enough to pick an asset by PathID/name without decoding its payload.</summary>
 public sealed class AssetRef
 {
     public long PathId { get; set; }
